@@ -22,7 +22,7 @@ using MenuManager.Merchants.Dashboard;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
-using Configuration = MenuManager.ConfigurationEx.ClientEx.Configuration;
+using static MenuManager.ConfigurationEx.ClientEx;
 
 namespace MenuManager
 {

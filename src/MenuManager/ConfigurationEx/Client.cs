@@ -25,6 +25,10 @@ namespace MenuManager.ConfigurationEx
         /// callers see the plain pattern.
         /// </summary>
         private string useChineseNamesRegex = @"[\\\\u4e00-\\\\u9fa5].*$";
+        private string uberEatsClientId = "YOUR_CLIENT_ID";
+        private string uberEatsClientSecret = "YOUR_CLIENT_SECRET";
+        private string uberEatsApiUrl = "https://api.uber.com";
+        private string uberEatsAuthUrl = "https://login.uber.com";
 
         public ConfigurationEx()
         {
@@ -78,6 +82,30 @@ namespace MenuManager.ConfigurationEx
         {
             get { return usedQueryDoNotUpdateProductName; }
             set { SetProperty(ref usedQueryDoNotUpdateProductName, value); }
+        }
+
+        public string UberEatsClientId
+        {
+            get { return uberEatsClientId; }
+            set { SetProperty(ref uberEatsClientId, value); }
+        }
+
+        public string UberEatsClientSecret
+        {
+            get { return uberEatsClientSecret; }
+            set { SetProperty(ref uberEatsClientSecret, value); }
+        }
+
+        public string UberEatsApiUrl
+        {
+            get { return uberEatsApiUrl; }
+            set { SetProperty(ref uberEatsApiUrl, value); }
+        }
+
+        public string UberEatsAuthUrl
+        {
+            get { return uberEatsAuthUrl; }
+            set { SetProperty(ref uberEatsAuthUrl, value); }
         }
     }
 

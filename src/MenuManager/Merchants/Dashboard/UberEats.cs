@@ -7,6 +7,11 @@ using System.Windows;
 using Newtonsoft.Json;
 using MenuManager.Merchants.Dashboard;
 using System.Data;
+using System.Text;
+using System.Threading.Tasks;
+using MenuManager.ConfigurationEx;
+using Newtonsoft.Json.Linq;
+using Serilog;
 
 namespace MenuManager.Merchants.Dashboard
 {
@@ -345,5 +350,130 @@ namespace MenuManager.Merchants.Dashboard
         /// Empty by default, which HasUnsetKitchenAndChineseTitle counts as unset.
         /// </summary>
         private string kitchenNumber = "";
+    }
+
+    /// <summary>
+    /// Client of the Uber Eats API. Every call sends the provider token as a bearer token; a call
+    /// that fails is logged and returns an empty string.
+    /// </summary>
+    public class UberEatsClient
+    {
+        private static readonly Lazy<UberEatsClient> lazy = new(() => new UberEatsClient());
+
+        public static UberEatsClient Instance
+        {
+            get { return lazy.Value; }
+        }
+
+        private readonly HttpClient httpClient = new HttpClient();
+        private string accessToken;
+        /// <summary>
+        /// The settings the token was issued for; other settings need a new token.
+        /// </summary>
+        private string accessTokenOwner;
+        private DateTime accessTokenExpires = DateTime.MinValue;
+
+        /// <summary>
+        /// Asks for a new provider token and keeps it for the calls below; returns the token response.
+        /// </summary>
+        public async Task<string> GetGetProviderToken()
+        {
+            var configuration = ClientEx.Configuration;
+            var form = new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                { "client_id", configuration.UberEatsClientId },
+                { "client_secret", configuration.UberEatsClientSecret },
+                { "grant_type", "client_credentials" },
+                { "scope", "eats.store" }
+            });
+            var result = await Send(HttpMethod.Post, configuration.UberEatsAuthUrl.TrimEnd('/') + "/oauth/v2/token", form, null);
+            if (!string.IsNullOrEmpty(result))
+            {
+                var token = JObject.Parse(result);
+                accessToken = (string)token["access_token"];
+                accessTokenOwner = TokenOwner();
+                accessTokenExpires = DateTime.UtcNow.AddSeconds((double?)token["expires_in"] ?? 0);
+            }
+            return result;
+        }
+
+        public Task<string> GetStore(string storeId)
+        {
+            return SendApi(HttpMethod.Get, $"/v1/eats/stores/{storeId}", null);
+        }
+
+        public Task<string> GetStoreMenus(string storeId, string menuType)
+        {
+            return SendApi(HttpMethod.Get, $"/v2/eats/stores/{storeId}/menus?menu_type={menuType}", null);
+        }
+
+        public Task<string> UploadStoreMenus(string storeId, string json)
+        {
+            return SendApi(HttpMethod.Put, $"/v2/eats/stores/{storeId}/menus", json);
+        }
+
+        public Task<string> ReinstatementSupply(string storeId, string itemId)
+        {
+            return SetSuspension(storeId, itemId, 0, null);
+        }
+
+        public Task<string> StopSupplyFor24Hours(string storeId, string itemId)
+        {
+            var suspendUntil = DateTimeOffset.UtcNow.AddHours(24).ToUnixTimeSeconds();
+            return SetSuspension(storeId, itemId, suspendUntil, "Suspended for 24 hours");
+        }
+
+        private Task<string> SetSuspension(string storeId, string itemId, long suspendUntil, string reason)
+        {
+            var suspensionInfo = new SuspensionInfoDTO();
+            suspensionInfo.Suspension_info.Suspension.Suspend_until = suspendUntil;
+            suspensionInfo.Suspension_info.Suspension.Reason = reason;
+            return SendApi(HttpMethod.Post, $"/v2/eats/stores/{storeId}/menus/items/{itemId}", JsonConvert.SerializeObject(suspensionInfo));
+        }
+
+        private string TokenOwner()
+        {
+            var configuration = ClientEx.Configuration;
+            return configuration.UberEatsAuthUrl + " " + configuration.UberEatsClientId + " " + configuration.UberEatsClientSecret;
+        }
+
+        private async Task<string> SendApi(HttpMethod method, string path, string json)
+        {
+            if (accessToken == null || accessTokenOwner != TokenOwner() || DateTime.UtcNow >= accessTokenExpires)
+            {
+                accessToken = null;
+                if (string.IsNullOrEmpty(await GetGetProviderToken())) return string.Empty;
+            }
+            var content = json == null ? null : new StringContent(json, Encoding.UTF8, "application/json");
+            return await Send(method, ClientEx.Configuration.UberEatsApiUrl.TrimEnd('/') + path, content, accessToken);
+        }
+
+        private async Task<string> Send(HttpMethod method, string url, HttpContent content, string bearerToken)
+        {
+            try
+            {
+                using (var request = new HttpRequestMessage(method, url) { Content = content })
+                {
+                    if (bearerToken != null)
+                    {
+                        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
+                    }
+                    using (var response = await httpClient.SendAsync(request))
+                    {
+                        var body = await response.Content.ReadAsStringAsync();
+                        if (response.IsSuccessStatusCode)
+                        {
+                            return body;
+                        }
+                        Log.Error($"[UberEatsClient] {method} {url}: {(int)response.StatusCode} {body}");
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, $"[UberEatsClient] {method} {url}: {ex.Message}");
+            }
+            return string.Empty;
+        }
     }
 }
