@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using MenuManager.Dashboard.Domain;
 using MySql.Data.MySqlClient;
 using Xunit;
@@ -53,7 +54,7 @@ namespace MenuManager.Tests
         }
 
         [Fact]
-        public void MenuKitchensRowIsSavedFoundUpdatedAndRemoved()
+        public async Task MenuKitchensRowIsSavedFoundUpdatedAndRemoved()
         {
             var connectionString = NewDatabase("kitchens");
             var idBase64 = "SXRlbTE=";
@@ -83,7 +84,7 @@ namespace MenuManager.Tests
                 db.SaveChanges();
                 Assert.Null(db.MenuKitchens.Where(x => x.Id == idBase64 && x.MenuType == menuType).FirstOrDefault());
                 Assert.Single(db.MenuKitchens.ToList());
-                db.Database.ExecuteSqlCommandAsync("delete from table_uber_menux_kitchen;").Wait();
+                await db.Database.ExecuteSqlCommandAsync("delete from table_uber_menux_kitchen;");
                 Assert.Empty(db.MenuKitchens.ToList());
             }
         }
