@@ -96,7 +96,10 @@ namespace MaterialDesignThemes.Wpf
         public DialogHost()
         {
             Template = (ControlTemplate)XamlReader.Parse(TemplateXaml);
-            Loaded += (s, e) => LoadedHosts.Add(this);
+            Loaded += (s, e) =>
+            {
+                if (!LoadedHosts.Contains(this)) LoadedHosts.Add(this);
+            };
             Unloaded += (s, e) => LoadedHosts.Remove(this);
             CommandBindings.Add(new CommandBinding(CloseDialogCommand,
                 (s, e) => currentSession?.Close(e.Parameter),
