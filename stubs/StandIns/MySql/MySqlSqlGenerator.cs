@@ -100,9 +100,13 @@ namespace MySql.Data.Entity
             // The values the database generated, read back through the new row's identity.
             var entityType = (EntityType)((DbScanExpression)insert.Target.Expression).Target.ElementType;
             var identity = entityType.KeyProperties.First(p => p.StoreGeneratedPattern == StoreGeneratedPattern.Identity);
-            var returning = Columns(insert.Returning);
-            return sql + "; SELECT " + string.Join(", ", returning.Select(c => c.Value + " AS " + Quote(c.Key))) +
-                   " FROM " + table + " WHERE " + Quote(identity.Name) + " = LAST_INSERT_ID()";
+            var returning = new SqlSelect
+            {
+                From = table,
+                Columns = Columns(insert.Returning),
+                Where = Quote(identity.Name) + " = LAST_INSERT_ID()"
+            };
+            return sql + "; " + returning.ToSql();
         }
 
         private SqlSelect Relation(DbExpression expression, string alias)
