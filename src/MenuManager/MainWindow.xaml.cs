@@ -782,7 +782,14 @@ namespace MenuManager
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             // 显示当前商铺信息
-            await ShowCurrentStore();
+            try
+            {
+                await ShowCurrentStore();
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex.Message);
+            }
         }
 
         private async void TestUberAPI(object sender, RoutedEventArgs e)
@@ -872,7 +879,14 @@ namespace MenuManager
             {
                 MainSnackbar.MessageQueue?.Enqueue("System settings have been saved. ");
                 // Reloads the store so the window title and IsReady follow the saved settings.
-                await ShowCurrentStore();
+                try
+                {
+                    await ShowCurrentStore();
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex.Message);
+                }
             }
             else
             {
