@@ -72,7 +72,7 @@ namespace MenuManager.Tests
             try
             {
                 var reader = (SettingsReader)domain.CreateInstanceAndUnwrap(typeof(SettingsReader).Assembly.FullName, typeof(SettingsReader).FullName);
-                Assert.Equal(new[] { "YOUR_STORE_ID", "https://api.uber.com", "https://login.uber.com", "Client.log" }, reader.Read());
+                Assert.Equal(new[] { "YOUR_STORE_ID", "https://api.uber.com", "https://login.uber.com", "Client.log", @"[\u4e00-\u9fa5].*$" }, reader.Read());
                 Assert.False(File.Exists(Path.Combine(directory, "Client.cfg")));
             }
             finally
@@ -90,7 +90,7 @@ namespace MenuManager.Tests
                 return new[]
                 {
                     configuration.StoreId, configuration.UberEatsApiUrl, configuration.UberEatsAuthUrl,
-                    configuration.LoggerConfiguration.FileLoggerConfiguration.FileName
+                    configuration.LoggerConfiguration.FileLoggerConfiguration.FileName, configuration.UseChineseNamesRegex
                 };
             }
         }

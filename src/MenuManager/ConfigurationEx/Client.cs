@@ -24,7 +24,7 @@ namespace MenuManager.ConfigurationEx
         /// Stored in escaped form. The property unescapes it on read and escapes it on write, so
         /// callers see the plain pattern.
         /// </summary>
-        private string useChineseNamesRegex = @"[\\\\u4e00-\\\\u9fa5].*$";
+        private string useChineseNamesRegex = @"[\\u4e00-\\u9fa5].*$";
         private string uberEatsClientId = "YOUR_CLIENT_ID";
         private string uberEatsClientSecret = "YOUR_CLIENT_SECRET";
         private string uberEatsApiUrl = "https://api.uber.com";
