@@ -19,19 +19,20 @@ namespace MenuManager
     /// </summary>
     public partial class App : Application
     {
+        private static Mutex mutex;
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
             bool isnew;
-            // The mutex is released when the using block ends, so another copy can start once
-            // startup returns.
-            using (new Mutex(true, "UberMenus", out isnew))
+            // Kept in a field, so the mutex is held until the process ends and a later copy sees it.
+            mutex = new Mutex(true, "UberMenus", out isnew);
             {
-                // Shutdown only queues the exit; the rest of this block still runs in the second
-                // copy.
+                // Shutdown only queues the exit, so the second copy returns before doing any work.
                 if (!isnew)
                 {
                     System.Windows.Application.Current.Shutdown();
+                    return;
                 }
 
                 // Adds TLS 1.2 to the enabled protocols without removing the ones already set.
