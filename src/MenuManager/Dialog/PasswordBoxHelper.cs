@@ -65,10 +65,10 @@ namespace MenuManager.Dialog
         private static void PasswordBindingPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var passwordBox = d as PasswordBox;
-            if (passwordBox != null)
+            // Skipped when the box already holds the value, as it does after each keystroke, since
+            // setting Password moves the caret to the start. A non-string value becomes null here.
+            if (passwordBox != null && passwordBox.Password != e.NewValue as string)
             {
-                // A non-string value becomes null here. Setting Password raises PasswordChanged,
-                // which writes the same value back; the equal value ends the loop.
                 passwordBox.Password = e.NewValue as string;
             }
         }
