@@ -754,6 +754,11 @@ namespace MenuManager
                     {
                         Log.Warning(ex.Message);
                     }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex.Message);
+                        DialogHost.Close("dialogHost");
+                    }
                 },
                 async delegate(object s, DialogClosingEventArgs args)
                 {

@@ -82,6 +82,10 @@ namespace MenuManager.Dialog
                     {
                         Log.Warning(ex.Message);
                     }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex.Message);
+                    }
                     finally
                     {
                         // The session may already have been ended, for example by the user.
