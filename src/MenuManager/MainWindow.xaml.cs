@@ -33,7 +33,7 @@ namespace MenuManager
         /// PropertyChanged.
         /// </summary>
         private static bool isReady;
-        private bool isIsReadyModify = false;
+        private bool isReadyModify = false;
 
         public Dictionary<string, string> Categories { get; set; } = new Dictionary<string, string>();
         public List<string> Departments { get; set; } = new List<string>();
@@ -66,10 +66,10 @@ namespace MenuManager
         
         public bool IsReadyModify
         {
-            get { return isIsReadyModify; }
+            get { return isReadyModify; }
             set
             {
-                this.SetProperty(ref isIsReadyModify, value);
+                this.SetProperty(ref isReadyModify, value);
             }
         }
         
@@ -404,8 +404,8 @@ namespace MenuManager
                 var query = db.PosMenux.GroupBy(m => m.DeptName).OrderBy(g => g.Key).Select(g => g.Key);
                 viewModel.cbDeptName.ItemsSource = query.ToList();
             }
-            var saveed = (bool)await DialogHost.Show(viewModel, "dialogHost");
-            if (saveed)
+            var saved = (bool)await DialogHost.Show(viewModel, "dialogHost");
+            if (saved)
             {
                 if (!(viewModel.cbCategories.SelectedItem is KeyValuePair<string, string> selectedEntry)) return;
                 var categorie = selectedEntry.Key;
@@ -799,7 +799,7 @@ namespace MenuManager
 
         private async void TestUberAPI(object sender, RoutedEventArgs e)
         {
-            var result = await UberEatsClient.Instance.GetGetProviderToken();
+            var result = await UberEatsClient.Instance.GetProviderToken();
             MessageBox.Show(result);
         }
 
@@ -829,10 +829,10 @@ namespace MenuManager
                     DialogHost.Close("dialogHost");
                 }
                 
-                bool saveed = false;
+                bool saved = false;
                 try
                 {
-                    saveed = (bool) await DialogHost.Show(viewModel, "dialogHost");
+                    saved = (bool) await DialogHost.Show(viewModel, "dialogHost");
                 }
                 catch (System.Exception ex)
                 {
@@ -840,7 +840,7 @@ namespace MenuManager
                     throw;
                 }
 
-                if (saveed == true)
+                if (saved == true)
                 {
                     // 重新保存新餐廳菜單到本地(寫入或方便本地端讀取)
                     SetPosMenus(editorMenuItem, false, false);
@@ -879,8 +879,8 @@ namespace MenuManager
         private async void Button_Settings(object sender, RoutedEventArgs e)
         {
             var viewModel = new SystemSettings();
-            var saveed = (bool)await DialogHost.Show(viewModel, "dialogHost");
-            if (saveed == true)
+            var saved = (bool)await DialogHost.Show(viewModel, "dialogHost");
+            if (saved == true)
             {
                 MainSnackbar.MessageQueue?.Enqueue("System settings have been saved. ");
                 // Reloads the store so the window title and IsReady follow the saved settings.

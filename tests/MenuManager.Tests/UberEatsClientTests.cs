@@ -91,7 +91,7 @@ namespace MenuManager.Tests
             try
             {
                 ClientEx.Configuration.UberEatsClientSecret = "wrong-secret";
-                Assert.Equal(string.Empty, await UberEatsClient.Instance.GetGetProviderToken());
+                Assert.Equal(string.Empty, await UberEatsClient.Instance.GetProviderToken());
                 Assert.Equal(string.Empty, await UberEatsClient.Instance.GetStore(StoreId));
                 Assert.Equal(string.Empty, await UberEatsClient.Instance.GetStoreMenus(StoreId, Delivery));
             }

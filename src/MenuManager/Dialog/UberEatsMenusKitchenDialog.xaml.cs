@@ -39,7 +39,7 @@ namespace MenuManager.Dialog
         /// <summary>
         /// When false, menus download without the progress dialog.
         /// </summary>
-        private bool IsShowProgress = true;
+        private bool isShowProgress = true;
 
         public UberEatsMenusKitchenDialog(MenuManagerDb db)
         {
@@ -121,7 +121,7 @@ namespace MenuManager.Dialog
 
             if (isNoShowWindow)
             {
-                menusKitchenDialog.IsShowProgress = false;
+                menusKitchenDialog.isShowProgress = false;
                 menusKitchenDialog.WindowState = WindowState.Minimized;
             }
             _ = menusKitchenDialog.ShowDialog();
@@ -134,10 +134,10 @@ namespace MenuManager.Dialog
         protected override async void OnContentRendered(EventArgs e)
         {
             ClientEx.Configuration.UsedMenuTypeSelected = 1;
-            await DoDownloadUberMenus(IsShowProgress);
+            await DoDownloadUberMenus(isShowProgress);
 
             ClientEx.Configuration.UsedMenuTypeSelected = 0;
-            await DoDownloadUberMenus(IsShowProgress);
+            await DoDownloadUberMenus(isShowProgress);
 
             List<MenuKitchens> menuKitchens = [.. _db.MenuKitchens];
             ListCollectionView sourceView = new(menuKitchens);
@@ -152,9 +152,8 @@ namespace MenuManager.Dialog
 
             if (isCheckMenusAndExit)
             {
-                // True here means no row is unset. In check mode the dialog then closes at once
-                // with a false result.
-                if (HasUnsetKitchenAndChineseTitle())
+                // When no row is unset, the check-mode dialog closes at once with a false result.
+                if (IsKitchenAndChineseTitleSet())
                 {
                     DialogResult = false;
                     return;
@@ -176,24 +175,24 @@ namespace MenuManager.Dialog
         /// </summary>
         private bool FilterData(object item)
         {
-            if (item is MenuKitchens t_MenuKitchens)
+            if (item is MenuKitchens menuKitchen)
             {
-                bool chineseTitle = !EnabledUserFilter.IsChecked.GetValueOrDefault() ||
-                    !(!IsMatch(t_MenuKitchens.Title, @"\p{IsCJKUnifiedIdeographs}") && !string.IsNullOrEmpty(t_MenuKitchens.KitchenNumber)) ||
-                    !IsMatch(t_MenuKitchens.ChineseTitle, @"\p{IsCJKUnifiedIdeographs}");
+                bool userFilterPassed = !EnabledUserFilter.IsChecked.GetValueOrDefault() ||
+                    !(!IsMatch(menuKitchen.Title, @"\p{IsCJKUnifiedIdeographs}") && !string.IsNullOrEmpty(menuKitchen.KitchenNumber)) ||
+                    !IsMatch(menuKitchen.ChineseTitle, @"\p{IsCJKUnifiedIdeographs}");
 
                 // SearchBody is already upper-cased, so both titles are upper-cased to compare
                 // case-insensitively.
-                bool searchBody = string.IsNullOrEmpty(SearchBody) ||
-                    t_MenuKitchens.Title.ToUpper().Contains(SearchBody) || t_MenuKitchens.ChineseTitle.ToUpper().Contains(SearchBody);
+                bool searchPassed = string.IsNullOrEmpty(SearchBody) ||
+                    menuKitchen.Title.ToUpper().Contains(SearchBody) || menuKitchen.ChineseTitle.ToUpper().Contains(SearchBody);
 
-                return chineseTitle && searchBody;
+                return userFilterPassed && searchPassed;
             }
 
             return true;
         }
 
-        private void Click_Refurbish(object sender, RoutedEventArgs e)
+        private void Click_Refresh(object sender, RoutedEventArgs e)
         {
             // The search text is trimmed and upper-cased once here, for FilterData.
             SearchBody = EdtSearchText.Text.Trim().ToUpper();
@@ -261,7 +260,7 @@ namespace MenuManager.Dialog
         {
             if (e.Key == Key.Return)
             {
-                Click_Refurbish(sender, e);
+                Click_Refresh(sender, e);
             }
         }
 
@@ -277,7 +276,7 @@ namespace MenuManager.Dialog
         /// </summary>
         private async void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (_isForceClosing || HasUnsetKitchenAndChineseTitle())
+            if (_isForceClosing || IsKitchenAndChineseTitleSet())
                 return;
 
             e.Cancel = true;
@@ -300,16 +299,16 @@ namespace MenuManager.Dialog
         /// ChineseTitle, and no row has an empty KitchenNumber. The whole table is loaded because
         /// the regex cannot be translated to SQL.
         /// </summary>
-        private bool HasUnsetKitchenAndChineseTitle()
+        private bool IsKitchenAndChineseTitleSet()
         {
-            var query = _db.MenuKitchens.AsEnumerable()
+            var unsetChineseTitles = _db.MenuKitchens.AsEnumerable()
                   .Where(x => !IsMatch(x.ChineseTitle, @"\p{IsCJKUnifiedIdeographs}") &&
                               x.UsedCustomTitle == 1).ToList();
 
-            var query2 = _db.MenuKitchens.AsEnumerable()
+            var unsetKitchenNumbers = _db.MenuKitchens.AsEnumerable()
                     .Where(x => string.IsNullOrEmpty(x.KitchenNumber)).ToList();
 
-            return query.Count == 0 && query2.Count == 0;
+            return unsetChineseTitles.Count == 0 && unsetKitchenNumbers.Count == 0;
         }
 
     }

@@ -347,7 +347,7 @@ namespace MenuManager.Merchants.Dashboard
         private long suspend_until = 0;
         private string chineseTitle;
         /// <summary>
-        /// Empty by default, which HasUnsetKitchenAndChineseTitle counts as unset.
+        /// Empty by default, which IsKitchenAndChineseTitleSet counts as unset.
         /// </summary>
         private string kitchenNumber = "";
     }
@@ -376,7 +376,7 @@ namespace MenuManager.Merchants.Dashboard
         /// <summary>
         /// Asks for a new provider token and keeps it for the calls below; returns the token response.
         /// </summary>
-        public async Task<string> GetGetProviderToken()
+        public async Task<string> GetProviderToken()
         {
             var configuration = ClientEx.Configuration;
             var form = new FormUrlEncodedContent(new Dictionary<string, string>
@@ -442,7 +442,7 @@ namespace MenuManager.Merchants.Dashboard
             if (accessToken == null || accessTokenOwner != TokenOwner() || DateTime.UtcNow >= accessTokenExpires)
             {
                 accessToken = null;
-                if (string.IsNullOrEmpty(await GetGetProviderToken())) return string.Empty;
+                if (string.IsNullOrEmpty(await GetProviderToken())) return string.Empty;
             }
             var content = json == null ? null : new StringContent(json, Encoding.UTF8, "application/json");
             return await Send(method, ClientEx.Configuration.UberEatsApiUrl.TrimEnd('/') + path, content, accessToken);
