@@ -92,8 +92,7 @@ namespace MenuManager
                 return await Task.FromException<Store>(new Exception($"[Execute] GetStore({storeId}): \r\n " +
                                                                      $"{storeInfo}."));
             }
-            var ret = JsonConvert.DeserializeObject<Store>(storeInfo);
-            return await Task.FromResult(ret);
+            return JsonConvert.DeserializeObject<Store>(storeInfo);
         }
         
         /// <summary>
@@ -168,8 +167,7 @@ namespace MenuManager
             // result.
             foreach (var modifierItem in CurrentStoreMenus.Items)
             {
-                var finded = result.Any(x => x.Id == modifierItem.Id);
-                if (!finded)
+                if (!result.Any(x => x.Id == modifierItem.Id))
                 {
                     var vmModifier = new RestaurantMenuViewModel(storeId, modifierItem.Id,
                         modifierItem.Title.Translations.En,
@@ -180,7 +178,7 @@ namespace MenuManager
                 }
             }
 
-            return await Task.FromResult(result);
+            return result;
         }
 
         /// <summary>
@@ -190,9 +188,7 @@ namespace MenuManager
         {
             // Ids are stored Base64-encoded from UTF-8. Every lookup must encode the same way. For
             // example, "abc" is stored as "YWJj".
-            var idAsBytes = Encoding.UTF8.GetBytes(id);
-            var idAsBase64 = Convert.ToBase64String(idAsBytes);
-            return idAsBase64;
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(id));
         }
         /// <summary>
         /// Save the Chinese and English letters, and remove the emoji(保留中文、英文字符，移除 emoji)
@@ -505,8 +501,7 @@ namespace MenuManager
             // 增加或配置menu_type
             AddOrSetMenuType(jMenuDocument);
             // 结果
-            var modifyedMenus = JsonConvert.SerializeObject(jMenuDocument);
-            return modifyedMenus;
+            return JsonConvert.SerializeObject(jMenuDocument);
         }
         private async void DownloadButton_OnClick(object sender, RoutedEventArgs e)
         {
@@ -592,10 +587,10 @@ namespace MenuManager
                     PromptText = $"Please select the administrator permission to perform the operation.",
                 };
                 await DialogHost.Show(infoModel, "dialogHost");
-                return await Task.FromResult(true);
+                return true;
             }
 
-            return await Task.FromResult(false);
+            return false;
         }
 
         // 上传菜单到Uber Eats
@@ -729,11 +724,10 @@ namespace MenuManager
                         // 读取Menu菜单内容
                         var list = await GetCurrentStoreMenus(model);
                         // 为ListView绑定数据
-                        var sourceView = new ListCollectionView((System.Collections.IList)list);
+                        var sourceView = new ListCollectionView(list);
                         // Groups by the property named "Categorie", so the string must match the
                         // view model property.
-                        var groupDesctripition = new PropertyGroupDescription("Categorie");
-                        sourceView.GroupDescriptions.Add(groupDesctripition);
+                        sourceView.GroupDescriptions.Add(new PropertyGroupDescription("Categorie"));
                         lvMenus.ItemsSource = sourceView;
                         
                         model.Value = 95;

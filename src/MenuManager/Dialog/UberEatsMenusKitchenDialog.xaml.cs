@@ -53,10 +53,7 @@ namespace MenuManager.Dialog
         /// </summary>
         private static async Task DoDownloadUberMenus(bool isShowProgress = true)
         {
-            WaitProgressDialogViewModel viewModel = new()
-            {
-
-            };
+            WaitProgressDialogViewModel viewModel = new();
 
             if (!isShowProgress)
             {
@@ -76,7 +73,7 @@ namespace MenuManager.Dialog
                         viewModel.Value = 1;
                         viewModel.PromptText = "Load Current Store Menus...";
 
-                        List<RestaurantMenuViewModel> restaurantMenuViewModels = await MainWindow.GetCurrentStoreMenus(viewModel);
+                        await MainWindow.GetCurrentStoreMenus(viewModel);
                     }
                     catch (OperationCanceledException ex)
                     {
@@ -144,9 +141,7 @@ namespace MenuManager.Dialog
 
             // Groups rows by their Categorie property. The group header template shows the group
             // Name.
-            PropertyGroupDescription groupDesctripition = new("Categorie");
-
-            sourceView.GroupDescriptions.Add(groupDesctripition);
+            sourceView.GroupDescriptions.Add(new PropertyGroupDescription("Categorie"));
 
             DataContext = sourceView;
 
@@ -228,9 +223,7 @@ namespace MenuManager.Dialog
             List<MenuKitchens> menuKitchens = [.. _db.MenuKitchens];
             ListCollectionView sourceView = new(menuKitchens);
 
-            PropertyGroupDescription groupDesctripition = new("Categorie");
-
-            sourceView.GroupDescriptions.Add(groupDesctripition);
+            sourceView.GroupDescriptions.Add(new PropertyGroupDescription("Categorie"));
 
             dgMenus.ItemsSource = sourceView;
 

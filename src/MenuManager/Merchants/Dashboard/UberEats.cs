@@ -160,8 +160,6 @@ namespace MenuManager.Merchants.Dashboard
 
     public class RestaurantMenuViewModel : ClientCoreEx.Configuration.NotifyPropertyChangedEx
     {
-        private List<int> kitchenNumberList;
-        
         /// <summary>
         /// ChineseTitle starts as a copy of the English title until it is edited. An empty imageUrl
         /// falls back to a bundled placeholder image. The image height is 250 when visible and 0
@@ -306,9 +304,7 @@ namespace MenuManager.Merchants.Dashboard
         {
             get
             {
-                kitchenNumberList = [.. Enumerable.Range(1, 100)];
-
-                return kitchenNumberList;
+                return [.. Enumerable.Range(1, 100)];
             }
         }
 
@@ -324,10 +320,7 @@ namespace MenuManager.Merchants.Dashboard
                 using MenuManagerDb db = new(connectString);
                 _ = db.Database.CreateIfNotExists();
 
-                var item = db.PosMenux.GroupBy(m => m.DeptName).OrderBy(g => g.Key).Select(g => g.Key);
-
-                return item.ToList();
-
+                return db.PosMenux.GroupBy(m => m.DeptName).OrderBy(g => g.Key).Select(g => g.Key).ToList();
             }
         }
 
